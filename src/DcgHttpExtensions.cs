@@ -1,6 +1,5 @@
 using Microsoft.AspNetCore.Hosting;
 using MongoDB.Bson;
-using MongoDB.Bson.IO;
 using MongoDB.Bson.Serialization;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
