@@ -107,7 +107,8 @@ namespace Melmedex.DCG.HttpFactory
             catch (Exception ex){
 
 
-                var otherRet = JsonConvert.DeserializeObject(stringReturned).GetType().ToString();
+                string otherRet = null;
+                try { otherRet = JsonConvert.DeserializeObject(stringReturned).GetType().ToString(); } catch (JsonException) { }
 
 
                 if(otherRet == "Newtonsoft.Json.Linq.JObject"){
@@ -134,7 +135,7 @@ namespace Melmedex.DCG.HttpFactory
                     "\n\ndata:\n\n" +data+
                     "\n\nreturnedType:\n\n"+ otherRet+
                     "\n\nreturnedString:\n\n"+stringReturned
-                     );
+                     , ex);
             }
 
         }
