@@ -6,7 +6,6 @@ using Newtonsoft.Json.Linq;
 using System;
 using System.Collections.Generic;
 using System.Globalization;
-using System.IO;
 using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Text;
@@ -55,9 +54,8 @@ namespace Melmedex.DCG.HttpFactory
             if (verboseErrors && httpResponseMessage.IsSuccessStatusCode == false)
             {
                 Console.Error.WriteLine("GET failed to " + uri);
-                TextWriter errorWriter = Console.Error;
                 var responseError = await httpResponseMessage.Content.ReadAsStringAsync();
-                errorWriter.WriteLine(responseError);
+                Console.Error.WriteLine(responseError);
             }
 
             string responseString = await httpResponseMessage.Content.ReadAsStringAsync();
@@ -93,9 +91,8 @@ namespace Melmedex.DCG.HttpFactory
             if (verboseErrors && httpResponseMessage.IsSuccessStatusCode == false)
             {
                 Console.Error.WriteLine("POST failed to " + uri);
-                TextWriter errorWriter = Console.Error;
                 var responseError = await httpResponseMessage.Content.ReadAsStringAsync();
-                errorWriter.WriteLine(responseError);
+                Console.Error.WriteLine(responseError);
                 return default(T);
             }
 

@@ -33,7 +33,7 @@ namespace Melmedex.DCG.HttpFactory
         {
             Console.WriteLine("Configuring HttpFactoryService");
             if (_settings.HttpClients == null
-                || !_settings.HttpClients.Any(x => x.ClientName.Equals(HttpFactoryService.DefaultInstanceName, StringComparison.InvariantCultureIgnoreCase)) == true)
+                || !_settings.HttpClients.Any(x => x.ClientName.Equals(HttpFactoryService.DefaultInstanceName, StringComparison.InvariantCultureIgnoreCase)))
             {
                 Console.Error.WriteLine("Error Configuring HttpFactoryService");
                 throw new ArgumentException("HttpFactoryService: Must define at least the 'Default' Http client");
@@ -71,7 +71,6 @@ namespace Melmedex.DCG.HttpFactory
                             }
                         };
                     });
-                ;
 
             }
 
