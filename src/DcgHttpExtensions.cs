@@ -104,11 +104,11 @@ namespace Melmedex.DCG.HttpFactory
             catch (Exception ex){
 
 
-                string otherRet = null;
-                try { otherRet = JsonConvert.DeserializeObject(stringReturned).GetType().ToString(); } catch (JsonException) { }
+                string returnedType = null;
+                try { returnedType = JsonConvert.DeserializeObject(stringReturned).GetType().ToString(); } catch (JsonException) { }
 
 
-                if(otherRet == "Newtonsoft.Json.Linq.JObject"){
+                if(returnedType == "Newtonsoft.Json.Linq.JObject"){
 
                     JObject obj = JsonConvert.DeserializeObject<JObject>(stringReturned);
 
@@ -130,7 +130,7 @@ namespace Melmedex.DCG.HttpFactory
                 throw new Exception( "failed to deserialize object to "+typeof(T).ToString()+
                     "\n\n\n\nuri:\n\n"+uri+
                     "\n\ndata:\n\n" +data+
-                    "\n\nreturnedType:\n\n"+ otherRet+
+                    "\n\nreturnedType:\n\n"+ returnedType+
                     "\n\nreturnedString:\n\n"+stringReturned
                      , ex);
             }
