@@ -5,7 +5,6 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System;
 using System.Collections.Generic;
-using System.Globalization;
 using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Text;
@@ -21,7 +20,7 @@ namespace Melmedex.DCG.HttpFactory
             var queryString = "?";
             foreach (var field in querys)
             {
-                queryString = queryString + field.Key + "=" + Uri.EscapeDataString(Convert.ToString(field.Value, CultureInfo.InvariantCulture)) + "&";
+                queryString = queryString + field.Key + "=" + Uri.EscapeDataString(field.Value) + "&";
             }
 
             return queryString;
